@@ -123,7 +123,7 @@ public sealed class FtpFileSystemProvider : IFileSystemProvider, IConnectionStat
                     SizeBytes: i.Size,
                     LastWriteUtc: i.Modified == default ? null : (DateTimeOffset)i.Modified,
                     IsHidden: i.Name.StartsWith('.'),
-                    IsSymlink: i.Type == FtpObjectType.Link,
+                    IsSymbolicLink: i.Type == FtpObjectType.Link,
                     SymlinkTarget: i.LinkTarget))
                 .ToList();
         }, ct);

@@ -48,8 +48,8 @@ public sealed class LocalFileSystemProvider : IFileSystemProvider
                         FormatDriveName(d),
                         d.RootDirectory.FullName,
                         IsDirectory: true,
-                        Length: 0,
-                        LastModifiedUtc: null))
+                        SizeBytes: 0,
+                        LastWriteUtc: null))
                     .ToList();
             }
 

@@ -163,7 +163,7 @@ public sealed class SftpFileSystemProvider : IFileSystemProvider, IConnectionSta
                     e.Length,
                     e.LastWriteTimeUtc,
                     IsHidden: e.Name.StartsWith('.'),
-                    IsLink: e.IsSymbolicLink))
+                    IsSymbolicLink: e.IsSymbolicLink))
                 .ToList();
             return (IReadOnlyList<FileEntry>)listed;
         }, ct), ct);

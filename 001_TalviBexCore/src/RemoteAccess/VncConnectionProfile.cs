@@ -11,7 +11,7 @@ public sealed class VncConnectionProfile : IRemoteConnectionProfile
     public int Port { get; set; } = 5900;
     public string Username { get; set; } = "";
     public string EncryptedPassword { get; set; } = "";
-    public VncSecurityMode SecurityMode { get; set; } = VncSecurityMode.Auto;
+    public VncSecurityMode SecurityMode { get; set; } = VncSecurityMode.Automatic;
     public bool ViewOnly { get; set; }
     public bool FitToWindow { get; set; } = true;
     /// <summary>

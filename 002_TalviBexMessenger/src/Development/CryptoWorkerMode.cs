@@ -1,0 +1,8 @@
+namespace TalviBex.Messenger.Development;
+
+internal enum CryptoWorkerMode
+{
+    Ephemeral,
+    Journal,
+    Device
+}

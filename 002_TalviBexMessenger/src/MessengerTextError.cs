@@ -1,0 +1,9 @@
+namespace TalviBex.Messenger;
+
+public enum MessengerTextError
+{
+    None,
+    Empty,
+    TooLarge,
+    InvalidUnicode
+}
