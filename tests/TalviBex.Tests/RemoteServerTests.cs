@@ -91,7 +91,7 @@ public class RemoteServerTests
         using var certificate = X509CertificateLoader.LoadCertificateFromFile(Setting("FTP_CERT"));
         await using (var untrusted = new FtpFileSystemProvider(Host, FtpPort, User, Password, useFtps: true, TrustedCertificateStore.Load(temp["certs.json"])))
         {
-            await Assert.ThrowsAnyAsync<Exception>(() => untrusted.ConnectAsync());
+            await Assert.ThrowsAsync<System.Security.Authentication.AuthenticationException>(() => untrusted.ConnectAsync());
             Assert.Equal(certificate.GetCertHashString(HashAlgorithmName.SHA256), untrusted.PendingCertificate?.Thumbprint);
             untrusted.TrustPendingCertificate();
         }
