@@ -45,7 +45,7 @@ public static class MacVendorDatabase
                     ?? throw new InvalidDataException("Embedded MAC vendor database is empty."))
                 .ToFrozenDictionary(StringComparer.Ordinal);
         }
-        catch (Exception ex) when (ex is IOException or JsonException or ArgumentException)
+        catch (Exception ex) when (ex is IOException or InvalidDataException or JsonException or ArgumentException)
         {
             Serilog.Log.Error(ex, "Could not load the offline MAC vendor database");
             return FrozenDictionary<string, string>.Empty;
