@@ -12,7 +12,7 @@ public sealed record MessengerPublicId
     public string Digits { get; }
     public string Display => $"{Digits[..3]} {Digits.Substring(3, 3)} {Digits.Substring(6, 3)} {Digits[9..]}";
 
-    public static bool TryParse(string input, [NotNullWhen(true)] out MessengerPublicId id)
+    public static bool TryParse(string input, [NotNullWhen(true)] out MessengerPublicId? id)
     {
         id = null;
         // The length cap bounds the scan before any digit is copied to the stack buffer.
