@@ -189,10 +189,9 @@ public sealed class FtpFileSystemProvider : IFileSystemProvider, IConnectionStat
             await ReconnectAsync(ct);
             try
             {
-                var result = await operation();
-                return result;
+                return await operation();
             }
-            catch (Exception ex2) when (IsConnectionFailure(ex2))
+            catch (Exception retryEx) when (IsConnectionFailure(retryEx))
             {
                 SetConnectionState(FileSystemConnectionState.Disconnected);
                 throw;
@@ -218,7 +217,7 @@ public sealed class FtpFileSystemProvider : IFileSystemProvider, IConnectionStat
             {
                 await operation();
             }
-            catch (Exception ex2) when (IsConnectionFailure(ex2))
+            catch (Exception retryEx) when (IsConnectionFailure(retryEx))
             {
                 SetConnectionState(FileSystemConnectionState.Disconnected);
                 throw;

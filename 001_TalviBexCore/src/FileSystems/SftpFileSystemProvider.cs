@@ -153,7 +153,7 @@ public sealed class SftpFileSystemProvider : IFileSystemProvider, IConnectionSta
         {
             // An empty path means the server root "/".
             string remote = string.IsNullOrEmpty(path) ? "/" : path;
-            var listed = _client.ListDirectory(remote)
+            return _client.ListDirectory(remote)
                 // "." и ".." — псевдо-каталоги сервера; в листинге панели не показываются.
                 .Where(e => e.Name != "." && e.Name != "..")
                 .Select(e => new FileEntry(
@@ -165,7 +165,6 @@ public sealed class SftpFileSystemProvider : IFileSystemProvider, IConnectionSta
                     IsHidden: e.Name.StartsWith('.'),
                     IsSymbolicLink: e.IsSymbolicLink))
                 .ToList();
-            return (IReadOnlyList<FileEntry>)listed;
         }, ct), ct);
 
     public Task<Stream> OpenReadAsync(string path, CancellationToken ct = default)
