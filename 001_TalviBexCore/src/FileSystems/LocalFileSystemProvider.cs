@@ -1,5 +1,3 @@
-using TalviBex.Core;
-
 namespace TalviBex.Core.FileSystems;
 
 /// <summary>

@@ -1,8 +1,8 @@
 using System.Net.Sockets;
-using TalviBex.Core;
 using Renci.SshNet;
 using Renci.SshNet.Common;
-using Renci.SshNet.Sftp;
+using Serilog;
+using TalviBex.Core.RemoteAccess;
 
 namespace TalviBex.Core.FileSystems;
 
@@ -41,19 +41,19 @@ public sealed class SftpFileSystemProvider : IFileSystemProvider, IConnectionSta
     /// Хранилище доверенных host-key: ключ сервера сверяется с ранее
     /// подтвержденным отпечатком, любое расхождение отклоняет соединение.
     /// </summary>
-    private readonly TalviBex.Core.RemoteAccess.SshHostKeyStore _hostKeys;
+    private readonly SshHostKeyStore _hostKeys;
     /// <summary>
     /// Set by the HostKeyReceived handler on a mismatch and cleared at the start of every
     /// reconnect.
     /// </summary>
-    private TalviBex.Core.RemoteAccess.SshHostKeyInfo? _rejectedHostKey;
+    private SshHostKeyInfo? _rejectedHostKey;
 
     public SftpFileSystemProvider(
         string host,
         int port,
         string username,
         string password,
-        TalviBex.Core.RemoteAccess.SshHostKeyStore hostKeys)
+        SshHostKeyStore hostKeys)
     {
         _client = new SftpClient(host, port, username, password);
         _hostKeys = hostKeys;
@@ -73,7 +73,7 @@ public sealed class SftpFileSystemProvider : IFileSystemProvider, IConnectionSta
             e.CanTrust = string.Equals(expected, actual, StringComparison.Ordinal);
             _rejectedHostKey = e.CanTrust
                 ? null
-                : new TalviBex.Core.RemoteAccess.SshHostKeyInfo(
+                : new SshHostKeyInfo(
                     host, port, e.HostKeyName, e.KeyLength, actual, expected);
         };
     }
@@ -118,7 +118,7 @@ public sealed class SftpFileSystemProvider : IFileSystemProvider, IConnectionSta
         catch (Exception ex) when (_rejectedHostKey is { } hostKey)
         {
             SetConnectionState(FileSystemConnectionState.Disconnected);
-            throw new RemoteAccess.SshHostKeyValidationException(hostKey, ex);
+            throw new SshHostKeyValidationException(hostKey, ex);
         }
         catch
         {
@@ -241,7 +241,7 @@ public sealed class SftpFileSystemProvider : IFileSystemProvider, IConnectionSta
         }
         catch (Exception ex) when (IsConnectionFailure(ex) && !ct.IsCancellationRequested)
         {
-            Serilog.Log.Warning(ex, "SFTP operation failed on {Host}, reconnecting and retrying once", _hostKey);
+            Log.Warning(ex, "SFTP operation failed on {Host}, reconnecting and retrying once", _hostKey);
             await ReconnectAsync(ct);
             try
             {
@@ -267,7 +267,7 @@ public sealed class SftpFileSystemProvider : IFileSystemProvider, IConnectionSta
         }
         catch (Exception ex) when (IsConnectionFailure(ex) && !ct.IsCancellationRequested)
         {
-            Serilog.Log.Warning(ex, "SFTP operation failed on {Host}, reconnecting and retrying once", _hostKey);
+            Log.Warning(ex, "SFTP operation failed on {Host}, reconnecting and retrying once", _hostKey);
             await ReconnectAsync(ct);
             try
             {

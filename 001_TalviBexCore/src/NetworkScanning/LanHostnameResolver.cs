@@ -72,7 +72,7 @@ internal sealed class LanHostnameResolver
         // /24 before a /16.
         IPAddress? localAddress = _interfaces
             .Where(item => (number & item.Mask) == item.Network)
-            .OrderByDescending(item=>System.Numerics.BitOperations.PopCount(item.Mask))
+            .OrderByDescending(item=>BitOperations.PopCount(item.Mask))
             .Select(item => item.Address)
             .FirstOrDefault();
         if (localAddress is not null && await MulticastDnsNameResolver.QueryAsync(address, localAddress, ct) is { } mdnsName)

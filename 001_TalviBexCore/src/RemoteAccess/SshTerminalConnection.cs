@@ -1,7 +1,6 @@
 using System.Text;
 using Renci.SshNet;
 using Renci.SshNet.Common;
-using Encoding = System.Text.Encoding;
 
 namespace TalviBex.Core.RemoteAccess;
 

@@ -1,8 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.Text.Json;
-using System.Text.Json.Nodes;
-
 namespace TalviBex.Messenger.Development;
 
 public sealed record MessengerProfileSaveResult(
