@@ -13,7 +13,7 @@ namespace TalviBex.Core.FileSystems;
 public sealed class SftpFileSystemProvider : IFileSystemProvider, IConnectionStatusProvider, IRemoteFileSystemFeatures
 {
     private readonly SftpClient _client;
-    private readonly string _hostKey; // "host:port" — для логов.
+    private readonly string _endpoint; // "host:port" — для логов.
 
     public FileSystemCapabilities Capabilities { get; } = new FileSystemCapabilities(
         false,
@@ -59,7 +59,7 @@ public sealed class SftpFileSystemProvider : IFileSystemProvider, IConnectionSta
         _hostKeys = hostKeys;
         // A keep-alive every 30 seconds keeps idle sessions from being dropped between operations.
         _client.KeepAliveInterval = TimeSpan.FromSeconds(30);
-        _hostKey = $"{host}:{port}";
+        _endpoint = $"{host}:{port}";
 
         // Отклоненный ключ запоминается, чтобы ReconnectAsync сообщил причину отказа.
         _client.HostKeyReceived += (_, e) =>
@@ -241,7 +241,7 @@ public sealed class SftpFileSystemProvider : IFileSystemProvider, IConnectionSta
         }
         catch (Exception ex) when (IsConnectionFailure(ex) && !ct.IsCancellationRequested)
         {
-            Log.Warning(ex, "SFTP operation failed on {Host}, reconnecting and retrying once", _hostKey);
+            Log.Warning(ex, "SFTP operation failed on {Host}, reconnecting and retrying once", _endpoint);
             await ReconnectAsync(ct);
             try
             {
@@ -267,7 +267,7 @@ public sealed class SftpFileSystemProvider : IFileSystemProvider, IConnectionSta
         }
         catch (Exception ex) when (IsConnectionFailure(ex) && !ct.IsCancellationRequested)
         {
-            Log.Warning(ex, "SFTP operation failed on {Host}, reconnecting and retrying once", _hostKey);
+            Log.Warning(ex, "SFTP operation failed on {Host}, reconnecting and retrying once", _endpoint);
             await ReconnectAsync(ct);
             try
             {
